@@ -82,19 +82,38 @@ static void print_guid(const GUID *g)
         b[0], b[1], b[2], b[3], b[4], b[5], b[6], b[7]);
 }
 
+/* The number of UTF-16 code units before the terminator, or before the given limit (-1: no limit). */
+static size_t utf16_length(const WCHAR *s, long limit)
+{
+    size_t n = 0;
+    while ((limit < 0 || (long)n < limit) && s[n] != 0) n++;
+    return n;
+}
+
+/* Writes the first n code units of a UTF-16 string as UTF-8 with a terminator; out holds at least 3 n + 1 bytes. */
+static void to_utf8(const WCHAR *s, size_t n, char *out)
+{
+    for (size_t i = 0; i < n; i++) {
+        uint32_t c = s[i];
+        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
+            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
+        if (c < 0x80) *out++ = (char)c;
+        else if (c < 0x800) { *out++ = (char)(0xC0 | (c >> 6)); *out++ = (char)(0x80 | (c & 0x3F)); }
+        else if (c < 0x10000) { *out++ = (char)(0xE0 | (c >> 12)); *out++ = (char)(0x80 | ((c >> 6) & 0x3F)); *out++ = (char)(0x80 | (c & 0x3F)); }
+        else { *out++ = (char)(0xF0 | (c >> 18)); *out++ = (char)(0x80 | ((c >> 12) & 0x3F)); *out++ = (char)(0x80 | ((c >> 6) & 0x3F)); *out++ = (char)(0x80 | (c & 0x3F)); }
+    }
+    *out = 0;
+}
+
 /* Prints a UTF-16 string as UTF-8, up to its terminator or to the given number of code units (-1: no limit). */
-static void print_utf16(const WCHAR *s, long length)
+static void print_utf16(const WCHAR *s, long limit)
 {
     if (s == NULL) { fputs("(null)", stdout); return; }
-    for (long i = 0; (length < 0 || i < length) && s[i] != 0; i++) {
-        uint32_t c = s[i];
-        if (c >= 0xD800 && c < 0xDC00 && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000 && (length < 0 || i + 1 < length))
-            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-        if (c < 0x80) putchar((int)c);
-        else if (c < 0x800) { putchar(0xC0 | (c >> 6)); putchar(0x80 | (c & 0x3F)); }
-        else if (c < 0x10000) { putchar(0xE0 | (c >> 12)); putchar(0x80 | ((c >> 6) & 0x3F)); putchar(0x80 | (c & 0x3F)); }
-        else { putchar(0xF0 | (c >> 18)); putchar(0x80 | ((c >> 12) & 0x3F)); putchar(0x80 | ((c >> 6) & 0x3F)); putchar(0x80 | (c & 0x3F)); }
-    }
+    size_t n = utf16_length(s, limit);
+    char *text = malloc(n * 3 + 1);
+    to_utf8(s, n, text);
+    fputs(text, stdout);
+    free(text);
 }
 
 static void print_name(const FWPM_DISPLAY_DATA0 *data)
@@ -340,17 +359,9 @@ uint32_t FwpmFilterDeleteByKey0(void *engineHandle, const GUID *key)
 uint32_t FwpmGetAppIdFromFileName0(const WCHAR *fileName, FWP_BYTE_BLOB **appId)
 {
     if (fileName == NULL || appId == NULL) return ERROR_INVALID_PARAMETER;
-    size_t length = 0;
-    while (fileName[length] != 0) length++;
-
-    char *path = malloc(length * 3 + 1), *out = path;
-    for (size_t i = 0; i < length; i++) {
-        uint32_t c = fileName[i];
-        if (c < 0x80) *out++ = (char)c;
-        else if (c < 0x800) { *out++ = (char)(0xC0 | (c >> 6)); *out++ = (char)(0x80 | (c & 0x3F)); }
-        else { *out++ = (char)(0xE0 | (c >> 12)); *out++ = (char)(0x80 | ((c >> 6) & 0x3F)); *out++ = (char)(0x80 | (c & 0x3F)); }
-    }
-    *out = 0;
+    size_t length = utf16_length(fileName, -1);
+    char *path = malloc(length * 3 + 1);
+    to_utf8(fileName, length, path);
     int exists = access(path, F_OK) == 0;
     free(path);
     if (!exists) return ERROR_FILE_NOT_FOUND;

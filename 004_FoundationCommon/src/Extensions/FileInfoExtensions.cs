@@ -7,6 +7,8 @@ namespace Foundation.Extensions
 {
     public static class FileInfoExtensions
     {
+        private const int BufferSize = 81920;
+
         /// <summary>
         /// Computes the hash of the file's content with the algorithm <typeparamref name="THash"/>, as an upper-case
         /// hex string.
@@ -14,9 +16,9 @@ namespace Foundation.Extensions
         public static async Task<string> ComputeHashStringAsync<THash>(this FileInfo file) where THash : HashAlgorithm
         {
             using (HashAlgorithm algorithm = HashAlgorithm.Create(typeof(THash).Name))
-            using (FileStream stream = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true))
+            using (FileStream stream = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, true))
             {
-                byte[] buffer = new byte[81920];
+                byte[] buffer = new byte[BufferSize];
                 int read;
                 while ((read = await stream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
                 {
