@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -26,9 +27,13 @@ namespace Velbelor.Windows.Updater.Tests
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".exe");
             using (LoopbackServer server = new LoopbackServer(200, "installer bytes"))
             using (new QuirksFile("{ \"InstallerDownloader\": { \"InstallerPath\": \"" + path + "\" } }"))
+            // Another updater's handle keeps the machine-wide event alive between the calls.
+            using (EventWaitHandle otherUpdater = new EventWaitHandle(true, EventResetMode.AutoReset, "Velbelor.Windows.Logic.Updater.SingleEventHandler"))
             {
                 Assert.False(await InstallerDownloader.GetAsync(1, "not a url"));
                 Assert.False(File.Exists(path));
+                Assert.True(otherUpdater.WaitOne(TimeSpan.Zero), "a failed download must signal the event for the next caller");
+                otherUpdater.Set();
 
                 Assert.True(await InstallerDownloader.GetAsync(1, server.Url + "VelbelorSetup.exe"));
                 Assert.Equal("installer bytes", File.ReadAllText(path));

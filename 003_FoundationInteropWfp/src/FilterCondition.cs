@@ -383,12 +383,12 @@ namespace Foundation.Interop.Wfp
         }
 
         /// <summary>
-        /// Only named ProtocolType members pass. For example, (ProtocolType)200 throws
-        /// ArgumentOutOfRangeException.
+        /// Only named ProtocolType members that fit in a byte pass. For example, (ProtocolType)200
+        /// and ProtocolType.Ipx (1000) throw ArgumentOutOfRangeException.
         /// </summary>
         private static void VerifyValue(ProtocolType value)
         {
-            if (!Enum.IsDefined(typeof(ProtocolType), value))
+            if (!Enum.IsDefined(typeof(ProtocolType), value) || value < 0 || (int)value > byte.MaxValue)
             {
                 throw new ArgumentOutOfRangeException(nameof(value), "Protocol Type must be a valid known protocol type.");
             }

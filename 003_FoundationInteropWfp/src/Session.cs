@@ -122,8 +122,10 @@ namespace Foundation.Interop.Wfp
             // afterwards.
             session0.sessionKey = Key;
 
-            // Failures are converted to an HRESULT and thrown.
-            UnsafeNativeMethods.FwpmEngineOpen0(null, UnsafeNativeMethods.RPC_C_AUTHN_DEFAULT, null, ref session0, out _handle).ToHRESULT().ThrowIfFailed();
+            // Failures are converted to an HRESULT and thrown, before the handle is kept, so a
+            // failed open leaves the session unsealed.
+            UnsafeNativeMethods.FwpmEngineOpen0(null, UnsafeNativeMethods.RPC_C_AUTHN_DEFAULT, null, ref session0, out FwpmEngineHandle handle).ToHRESULT().ThrowIfFailed();
+            _handle = handle;
         }
 
         /// <summary>

@@ -39,44 +39,52 @@ namespace Velbelor.Windows.Updater
             using var setEventHandle = new EventWaitHandle(true, EventResetMode.AutoReset, SingleEventHandler);
             setEventHandle.WaitOne();
 
-            string updaterFolder = GetUpdaterFolder();
-            Logger.Info(CultureInfo.InvariantCulture, "{0}: Updater folder is '{1}'.", nameof(GetAsync), updaterFolder);
-            // The installer is written into this folder, so the folder must exist before the
-            // download starts.
-            if (!Directory.Exists(updaterFolder))
-            {
-                Logger.Info(CultureInfo.InvariantCulture, "{0}: Updater folder does not exist, going to create it.", nameof(GetAsync));
-                Directory.CreateDirectory(updaterFolder);
-            }
-
-            Uri downloadUri;
             try
             {
-                downloadUri = new Uri(downloadUrl);
-            }
-            catch (Exception exception)
-            {
-                Logger.Error(exception, CultureInfo.InvariantCulture, "{0}: Failed to parse download url '{1}'.", nameof(GetAsync), downloadUrl);
-                return false;
-            }
+                string updaterFolder = GetUpdaterFolder();
+                Logger.Info(CultureInfo.InvariantCulture, "{0}: Updater folder is '{1}'.", nameof(GetAsync), updaterFolder);
+                // The installer is written into this folder, so the folder must exist before the
+                // download starts.
+                if (!Directory.Exists(updaterFolder))
+                {
+                    Logger.Info(CultureInfo.InvariantCulture, "{0}: Updater folder does not exist, going to create it.", nameof(GetAsync));
+                    Directory.CreateDirectory(updaterFolder);
+                }
 
-            // For version code 1234 this is VelbelorForWindows1234.exe in the updater folder,
-            // unless a debug override replaces it.
-            string installerPath = GetInstallerPath(newVersionCode);
-            Logger.Info(CultureInfo.InvariantCulture, "{0}: Going to download installer file from '{1}' to '{2}'.", nameof(GetAsync), downloadUrl, installerPath);
-            bool result = await DownloadInstallerFile(installerPath, downloadUri);
+                Uri downloadUri;
+                try
+                {
+                    downloadUri = new Uri(downloadUrl);
+                }
+                catch (Exception exception)
+                {
+                    Logger.Error(exception, CultureInfo.InvariantCulture, "{0}: Failed to parse download url '{1}'.", nameof(GetAsync), downloadUrl);
+                    return false;
+                }
 
-            if (result)
-            {
-                Logger.Info(CultureInfo.InvariantCulture, "{0}: Update file downloaded successfully.", nameof(GetAsync));
-            }
-            else
-            {
-                Logger.Info(CultureInfo.InvariantCulture, "{0}: Failed to download update file.", nameof(GetAsync));
-            }
+                // For version code 1234 this is VelbelorForWindows1234.exe in the updater folder,
+                // unless a debug override replaces it.
+                string installerPath = GetInstallerPath(newVersionCode);
+                Logger.Info(CultureInfo.InvariantCulture, "{0}: Going to download installer file from '{1}' to '{2}'.", nameof(GetAsync), downloadUrl, installerPath);
+                bool result = await DownloadInstallerFile(installerPath, downloadUri);
 
-            setEventHandle.Set();
-            return result;
+                if (result)
+                {
+                    Logger.Info(CultureInfo.InvariantCulture, "{0}: Update file downloaded successfully.", nameof(GetAsync));
+                }
+                else
+                {
+                    Logger.Info(CultureInfo.InvariantCulture, "{0}: Failed to download update file.", nameof(GetAsync));
+                }
+
+                return result;
+            }
+            finally
+            {
+                // Every path, a failure included, signals the event, so the next caller is not
+                // blocked.
+                setEventHandle.Set();
+            }
         }
 
         /// <summary>

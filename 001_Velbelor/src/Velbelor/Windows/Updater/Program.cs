@@ -245,9 +245,9 @@ namespace Velbelor.Windows.Updater
             // Check the update process exit code.
             if (process != null && process.ExitCode == 0)
             {
-                // Only a zero exit code deletes the installer. Any other code leaves it for a
-                // later run to revalidate. OpenVelbelor runs in both cases, because no exception
-                // is thrown here.
+                // Only a zero exit code deletes the installer. Any other code, or no process,
+                // leaves it for a later run to revalidate and throws below, so RunInstaller exits
+                // with 3 instead of opening Velbelor.
                 Logger.Info(CultureInfo.InvariantCulture, "{0}: Update has applied successfully.", nameof(InstallNewVersion));
                 try
                 {
@@ -258,6 +258,10 @@ namespace Velbelor.Windows.Updater
                 {
                     Logger.Error(exception, CultureInfo.InvariantCulture, "{0}: Failed to delete update file '{1}'.", nameof(InstallNewVersion), installerPath);
                 }
+            }
+            else
+            {
+                throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "Installer '{0}' failed, exit code '{1}'.", installerPath, process?.ExitCode));
             }
         }
 

@@ -165,7 +165,7 @@ namespace Velbelor.Windows.Updater
         /// </summary>
         private static async Task<string> PerformGetRequest(Uri uri)
         {
-            Logger.Trace(CultureInfo.InvariantCulture, $"{nameof(PerformGetRequest)}({nameof(uri)})");
+            Logger.Trace(CultureInfo.InvariantCulture, $"{nameof(PerformGetRequest)}({uri})");
             // A new client is created and disposed for each request.
             using (var client = new HttpClient())
             {
