@@ -71,17 +71,17 @@ namespace Velbelor.Windows.Updater
             if (!Mutex.WaitOne(TimeSpan.Zero, true))
             {
                 Logger.Warn("Updater is already running, exit.");
-                return 2;
+                return ExitCode.UpdaterIsRunning;
             }
             try
             {
                 await Start(UpdaterParameters.Parse(args));
-                return 0;
+                return ExitCode.Success;
             }
             catch (Exception exception)
             {
                 Logger.Error(exception, CultureInfo.InvariantCulture, "{0}: Failed to start updater!", nameof(Main));
-                return 3;
+                return ExitCode.UpdaterFailure;
             }
             finally
             {
@@ -105,7 +105,7 @@ namespace Velbelor.Windows.Updater
             if (!await updateConfiguration.DownloadAndParseLatestConfig())
             {
                 Logger.Error(CultureInfo.InvariantCulture, "{0}: Updater config file download failed. Exiting...", nameof(Start));
-                Environment.Exit(4);
+                Environment.Exit(ExitCode.UpdateConfigurationDownloadFailed);
             }
 
             _latestVersion = updateConfiguration.LatestVersion;
@@ -115,7 +115,7 @@ namespace Velbelor.Windows.Updater
             if (_latestVersion <= GetVelbelorExecutableVersion())
             {
                 Logger.Info(CultureInfo.InvariantCulture, "{0}: Velbelor is already updated", nameof(Start));
-                Environment.Exit(0);
+                Environment.Exit(ExitCode.Success);
             }
 
             // A valid cached installer skips the download. An invalid one has already been deleted
@@ -125,7 +125,7 @@ namespace Velbelor.Windows.Updater
                 if (!await DownloadAndValidateUpdateFile(parameters, updateConfiguration))
                 {
                     Logger.Error(CultureInfo.InvariantCulture, "{0}: Update file download failed. Exiting...", nameof(Start));
-                    Environment.Exit(5);
+                    Environment.Exit(ExitCode.UpdateFileDownloadFailed);
                 }
             }
 
@@ -134,7 +134,7 @@ namespace Velbelor.Windows.Updater
             if (parameters.CheckOnly)
             {
                 Logger.Info(CultureInfo.InvariantCulture, "{0}: Don't update due to --check-only command line argument specified.", nameof(Start));
-                Environment.Exit(1);
+                Environment.Exit(ExitCode.UpdateAvailable);
             }
 
             if (IsVelbelorRunning())
@@ -142,7 +142,7 @@ namespace Velbelor.Windows.Updater
                 if (!parameters.WaitForExit)
                 {
                     Logger.Error(CultureInfo.InvariantCulture, "{0}: Velbelor is already running. Exiting...", nameof(Start));
-                    Environment.Exit(1);
+                    Environment.Exit(ExitCode.UpdateAvailable);
                 }
                 else
                 {
@@ -152,7 +152,7 @@ namespace Velbelor.Windows.Updater
                     if (!await TaskServices.WaitUntil(() => !IsVelbelorRunning(), WaitForExitTimeout))
                     {
                         Logger.Error(CultureInfo.InvariantCulture, "{0}: Failed to wait until Velbelor is terminated, exiting...", nameof(Start));
-                        Environment.Exit(1);
+                        Environment.Exit(ExitCode.UpdateAvailable);
                     }
 
                     Logger.Info(CultureInfo.InvariantCulture, "{0}: Velbelor application is finished, proceed with update...", nameof(Start));
@@ -179,12 +179,12 @@ namespace Velbelor.Windows.Updater
                     OpenVelbelor();
 
                     Logger.Info(CultureInfo.InvariantCulture, "{0}: Update process finished successfully, exiting...", nameof(RunInstaller));
-                    Environment.Exit(0);
+                    Environment.Exit(ExitCode.Success);
                 }
                 catch (Exception e)
                 {
                     Logger.Error(e, CultureInfo.InvariantCulture, "{0}: Failed to install update.", nameof(RunInstaller));
-                    Environment.Exit(3);
+                    Environment.Exit(ExitCode.UpdaterFailure);
                 }
             });
         }
