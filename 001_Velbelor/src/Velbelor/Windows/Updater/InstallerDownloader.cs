@@ -25,7 +25,7 @@ namespace Velbelor.Windows.Updater
         private static readonly ILogger Logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Downloads the up-to-date build via the specifix download path.
+        /// Downloads the up-to-date build via the specific download path.
         /// </summary>
         /// <param name="newVersionCode">Version number.</param>
         /// <param name="downloadUrl">Url to get updated installer file from.</param>

@@ -55,12 +55,12 @@ namespace Velbelor.Windows.Updater
         {
             // The result is captured from the lambda because Main returns it only after the async
             // flow completes. Paths that call Environment.Exit end the process before this point.
-            var capturedLazyResult = 0;
+            var exitCode = 0;
             SingleThreadedSynchronizationContext.Await(async () =>
             {
-                capturedLazyResult = await AsyncMain(args);
+                exitCode = await AsyncMain(args);
             });
-            return capturedLazyResult;
+            return exitCode;
         }
 
         private static async Task<int> AsyncMain(string[] args)
@@ -330,11 +330,11 @@ namespace Velbelor.Windows.Updater
             // Two stages: the embedded signature must pass WinTrust first, and then the signer's
             // key hash must match an allowed value.
             bool signatureValidation = ValidateSignature(installerPath);
-            if (signatureValidation == true)
+            if (signatureValidation)
             {
                 signatureValidation = await ValidateSignature(installerPath, parameters.Thumbprints).ConfigureAwait(continueOnCapturedContext: false);
             }
-            if (signatureValidation == false)
+            if (!signatureValidation)
             {
                 Logger.Info(CultureInfo.InvariantCulture, "{0}: Update file '{1}' has signature problem, going to delete it.", nameof(DownloadAndValidateUpdateFile), installerPath);
                 File.Delete(installerPath);
@@ -367,11 +367,11 @@ namespace Velbelor.Windows.Updater
             }
 
             bool signatureValidation = ValidateSignature(path);
-            if (signatureValidation == true)
+            if (signatureValidation)
             {
                 signatureValidation = await ValidateSignature(path, parameters.Thumbprints).ConfigureAwait(false);
             }
-            if (signatureValidation == false)
+            if (!signatureValidation)
             {
                 Logger.Info(CultureInfo.InvariantCulture, "{0}: Update file '{1}' has signature problem, going to delete it.", nameof(UpdateFileExists), path);
                 File.Delete(path);
@@ -515,10 +515,10 @@ namespace Velbelor.Windows.Updater
 
             // Every subfolder name must parse as a Version, or new Version throws. No subfolders
             // makes First throw.
-            var directory = Directory.EnumerateDirectories(programFilesPath).Select(x => x.Substring(x.LastIndexOf(Path.DirectorySeparatorChar) + 1));
+            var directoryNames = Directory.EnumerateDirectories(programFilesPath).Select(x => x.Substring(x.LastIndexOf(Path.DirectorySeparatorChar) + 1));
             // Sorted as versions, not strings: with folders 1.9.0 and 1.10.2, the result is
             // 1.10.2.
-            var latest = directory.Select(x => new Version(x)).OrderByDescending(x => x).First().ToString();
+            var latest = directoryNames.Select(x => new Version(x)).OrderByDescending(x => x).First().ToString();
 
             string velbelorExecutorPath = Path.Combine(programFilesPath, latest);
             Logger.Info(CultureInfo.InvariantCulture, "{0}: Release build, use executable file from the installed application directory ('{1}')", nameof(GetVelbelorExecutorPath), velbelorExecutorPath);
