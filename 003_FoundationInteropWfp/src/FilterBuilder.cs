@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using Foundation.Annotations;
 using System.Net.Sockets;
-using Condition = Foundation.Interop.Wfp.Condition;
 
 namespace Foundation.Interop.Wfp
 {
@@ -139,7 +138,7 @@ namespace Foundation.Interop.Wfp
 
         /// <summary>
         /// Sets the WFP™ filter layer this filter should be installed under.
-        /// Please use the predefined filter layers avaliable in FilterLayer object. 
+        /// Please use the predefined filter layers available in the Layer enum. 
         /// </summary>
         /// <param name="layer">The layer.</param>
         /// <returns>FilterBuilder.</returns>

@@ -42,9 +42,9 @@ namespace Foundation.Interop.Wfp
         /// Interface index fields compare against a uint value, so signed indexes are cast by
         /// callers before comparison.
         /// </summary>
-        public static ItfIxField InterfaceIndex { get; } = new ItfIxField(UnsafeNativeMethods.FWPM_CONDITION_INTERFACE_INDEX);
-        public static ItfIxField SourceInterfaceIndex { get; } = new ItfIxField(UnsafeNativeMethods.FWPM_CONDITION_SOURCE_INTERFACE_INDEX);
-        public static ItfIxField DestinationInterfaceIndex { get; } = new ItfIxField(UnsafeNativeMethods.FWPM_CONDITION_DESTINATION_INTERFACE_INDEX);
+        public static InterfaceIndexField InterfaceIndex { get; } = new InterfaceIndexField(UnsafeNativeMethods.FWPM_CONDITION_INTERFACE_INDEX);
+        public static InterfaceIndexField SourceInterfaceIndex { get; } = new InterfaceIndexField(UnsafeNativeMethods.FWPM_CONDITION_SOURCE_INTERFACE_INDEX);
+        public static InterfaceIndexField DestinationInterfaceIndex { get; } = new InterfaceIndexField(UnsafeNativeMethods.FWPM_CONDITION_DESTINATION_INTERFACE_INDEX);
 
         public static FlagsField Flags { get; } = new FlagsField(UnsafeNativeMethods.FWPM_CONDITION_FLAGS);
         public static DirectionField Direction { get; } = new DirectionField(UnsafeNativeMethods.FWPM_CONDITION_DIRECTION);
@@ -234,19 +234,19 @@ namespace Foundation.Interop.Wfp
     /// <summary>
     /// Represents the interface index field for filter conditions.
     /// </summary>
-    public sealed class ItfIxField : Field
+    public sealed class InterfaceIndexField : Field
     {
-        internal ItfIxField(Guid key)
+        internal InterfaceIndexField(Guid key)
             : base(key)
         {
         }
 
-        public static Condition operator ==(ItfIxField field, uint value)
+        public static Condition operator ==(InterfaceIndexField field, uint value)
         {
             return new MatchCondition(field, MatchType.Equal, WfpValue.Create(value));
         }
 
-        public static Condition operator !=(ItfIxField field, uint value)
+        public static Condition operator !=(InterfaceIndexField field, uint value)
         {
             return new MatchCondition(field, MatchType.NotEqual, WfpValue.Create(value));
         }

@@ -21,13 +21,13 @@ namespace Foundation.Interop.Wfp
 
         /// <summary>
         /// Creates a WFP filter weight value from the given range.
-        /// The weight value must be in the range [0, 15], whenever calculating the actualy weight value BFE uses this value as an index into a calculated range of weights.
+        /// The weight value must be in the range [0, 15], whenever calculating the actual weight value BFE uses this value as an index into a calculated range of weights.
         /// </summary>
         /// <param name="value">The WfpValue.</param>
         public static WfpValue Range(byte value)
         {
             // Valid range indexes are 0 to 15. For example, 16 throws.
-            if (value < 0 || value > 15)
+            if (value > 15)
             {
                 throw new ArgumentOutOfRangeException(nameof(value), RangeError);
             }
@@ -66,7 +66,7 @@ namespace Foundation.Interop.Wfp
             {
                 byte actualValue = (byte)weight.any;
 
-                if (actualValue < 0 || actualValue > 15)
+                if (actualValue > 15)
                 {
                     throw new ArgumentOutOfRangeException(nameof(value), RangeError);
                 }

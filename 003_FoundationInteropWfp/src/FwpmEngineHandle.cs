@@ -5,7 +5,7 @@ using Microsoft.Win32.SafeHandles;
 namespace Foundation.Interop.Wfp
 {
     /// <summary>
-    /// Represents a Windows handle that is guarantueed not to be 0 or -1.
+    /// Represents a Windows handle that is guaranteed not to be 0 or -1.
     /// </summary>
     [SecurityCritical]
     internal sealed class FwpmEngineHandle : SafeHandleZeroOrMinusOneIsInvalid

@@ -76,7 +76,7 @@ namespace Foundation.Interop.Wfp
         /// if set to <c>true</c> all dynamic objects added to the session will be removed when the session is closed.
         /// Your session might be closed by the base filter engine if a critical error occurs. All non dynamic filters
         /// added to the base filter engine by this session will be intact if the session is closed/disposed or
-        /// the handle is lost due to a critical failue. If you want to push filters that will stay active persistently, 
+        /// the handle is lost due to a critical failure. If you want to push filters that will stay active persistently, 
         /// while your application runs you <b>need</b> to use non-dynamic sessions.
         /// </param>
         public void Open(bool dynamic)
@@ -99,7 +99,7 @@ namespace Foundation.Interop.Wfp
         /// if set to <c>true</c> all dynamic objects added to the session will be removed when the session is closed.
         /// Your session might be closed by the base filter engine if a critical error occurs. All not dynamic filters
         /// added to the base filter engine by this session will be intact if the session is closed/disposed or
-        /// the handle is lost due to a critical failue. If you want to push filters that will stay active persistently, 
+        /// the handle is lost due to a critical failure. If you want to push filters that will stay active persistently, 
         /// while your application runs, you <b>need</b> to use non-dynamic sessions.
         /// </param>
         internal void Open(DisplayData displayData, bool dynamic)
@@ -246,8 +246,8 @@ namespace Foundation.Interop.Wfp
             filter.ThrowIfNotSealed();
 
             // Copied into a local because a property cannot be passed by ref.
-            Guid _filterKey = filter.Key;
-            UnsafeNativeMethods.FwpmFilterDeleteByKey0(_handle, ref _filterKey).ToHRESULT().ThrowIfFailed();
+            Guid filterKey = filter.Key;
+            UnsafeNativeMethods.FwpmFilterDeleteByKey0(_handle, ref filterKey).ToHRESULT().ThrowIfFailed();
         }
 
         /// <summary>

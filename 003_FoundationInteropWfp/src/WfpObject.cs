@@ -47,9 +47,7 @@ namespace Foundation.Interop.Wfp
         /// </summary>
         internal static FwpmMemory GetAppId(string path)
         {
-            FwpmMemory ptr;
-            var error = UnsafeNativeMethods.FwpmGetAppIdFromFileName0(path, out ptr);
-            error.ToHRESULT().ThrowIfFailed();
+            UnsafeNativeMethods.FwpmGetAppIdFromFileName0(path, out FwpmMemory ptr).ToHRESULT().ThrowIfFailed();
 
             return ptr;
         }
