@@ -9,7 +9,7 @@ using Xunit;
 namespace Foundation.Interop.Wfp.Tests
 {
     /// <summary>
-    /// The jobs that go through the filter engine, here the stand-in of stubs/fwpuclnt.c.
+    /// Sessions, providers, sub-layers and filters through the filter engine, here the stand-in of stubs/fwpuclnt.c.
     /// </summary>
     public class SessionTests
     {
